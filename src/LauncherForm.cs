@@ -64,7 +64,7 @@ namespace Mamluk.Launcher {
       base.OnLoad(e);
       // At 144 DPI, scale is 1.5 and the frame is 1920x1080 device pixels. On a 1920x1040 working
       // area, fit is 0.963 and zoom is 0.886, giving a 1700x956 client area.
-      var scale = this.DeviceDpi / 96.0f;
+      float scale; using (var graphics = this.CreateGraphics()) scale = graphics.DpiX / 96.0f;
       var area = Screen.FromControl(this).WorkingArea;
       var fit = Math.Min(area.Width / (FrameWidth * scale), area.Height / (FrameHeight * scale));
       var zoom = (float) Math.Min(1.0, MostOfTheScreen * fit);   // Never larger than the 1280x720 frame

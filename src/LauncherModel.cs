@@ -226,7 +226,7 @@ namespace Mamluk.Launcher {
                 // show the form and let the next sign-in replace it.
                 store.Forget();
                 ShowSignedOut(saved.Username, result.Message);
-            } else if (result.Outcome == SignInOutcome.Accepted) {
+            } else if (result.Outcome == SignInOutcome.SignedIn) {
                 ShowSignedIn(new SavedAccount(result.Username, saved.DeviceToken), result);
             } else {
                 // The website could not be reached: the saved login may still play.
@@ -255,7 +255,7 @@ namespace Mamluk.Launcher {
             catch (OperationCanceledException) { return; }
             if (request != accountRequest) return;
 
-            if (result.Outcome == SignInOutcome.Accepted) {
+            if (result.Outcome == SignInOutcome.SignedIn) {
                 var saved = new SavedAccount(result.Username, result.DeviceToken);
                 store.Save(saved);
                 ShowSignedIn(saved, result);

@@ -2,6 +2,7 @@
 
 namespace Mamluk.Launcher.Tests {
   using System;
+  using System.Collections.Generic;
   using System.IO;
   using System.Threading;
   using System.Threading.Tasks;
@@ -12,7 +13,8 @@ namespace Mamluk.Launcher.Tests {
   // the page's part: each line of Console.In is a message from the page, and what the form posts
   // or serves is written to Console.Out.
   public class WindowTests : IDisposable {
-    private readonly string home = Path.Combine(Path.GetTempPath(), "mamluk-test-" + Guid.NewGuid().ToString("N"));
+    // One home for the run, as the WebView2 loader is set up once a process.
+    private static readonly string home = Path.Combine(Path.GetTempPath(), "mamluk-test-" + Guid.NewGuid().ToString("N"));
     private readonly StringWriter output = new StringWriter();
     private readonly TextReader savedIn = Console.In;
     private readonly TextWriter savedOut = Console.Out;
@@ -22,26 +24,36 @@ namespace Mamluk.Launcher.Tests {
 
     public void Dispose() {
       Console.SetIn(this.savedIn); Console.SetOut(this.savedOut);
-      try { Directory.Delete(this.home, true); } catch (IOException) {}
     }
 
-    // Starts the window on a thread of its own with the page's messages, and waits for "ready".
+    // Mono's Windows Forms keeps to one window thread for the whole test run.
+    private static readonly Control WindowThread = StartWindowThread();
+
+    private static Control StartWindowThread() {
+      var started = new TaskCompletionSource<Control>();
+      var thread = new Thread(() => {
+        var control = new Control();
+        control.CreateControl();
+        started.SetResult(control);
+        Application.Run();
+      }) { IsBackground = true };
+      thread.SetApartmentState(ApartmentState.STA);
+      thread.Start();
+      return started.Task.Result;
+    }
+
+    // Opens the window with the page's messages, and waits for "ready".
     internal string Open(string site, params string[] pageSays) {
       Console.SetIn(new StringReader(string.Join("\n", pageSays) + "\n"));
       Console.SetOut(TextWriter.Synchronized(this.output));
-      var shown = new TaskCompletionSource<bool>();
-      var thread = new Thread(() => {
-        Directory.CreateDirectory(this.home);
-        Assert.True(EngineSetup.EngineInstalled(this.home));
-        var model = new LauncherModel(new Updater(site, this.home), new AccountClient(site), new AccountStore(this.home));
-        this.Form = new LauncherForm(model, site, this.home);
+      WindowThread.Invoke((Action) (() => {
+        Directory.CreateDirectory(home);
+        Assert.True(EngineSetup.EngineInstalled(home));
+        var model = new LauncherModel(new Updater(site, home), new AccountClient(site), new AccountStore(home));
+        this.Form = new LauncherForm(model, site, home);
         model.Start();
-        this.Form.Shown += (s, e) => shown.TrySetResult(true);
-        Application.Run(this.Form);
-      });
-      thread.SetApartmentState(ApartmentState.STA);
-      thread.Start();
-      Assert.True(shown.Task.Wait(30000), "the window did not open");
+        this.Form.Show();
+      }));
       Assert.True(this.Form.PageLoaded.Task.Wait(30000), "the page never said ready");
       return this.Said(pageSays.Length);
     }
@@ -69,8 +81,32 @@ namespace Mamluk.Launcher.Tests {
     }
 
     [Fact]
+    public void ThePageAndEveryFileItLinksAreServedFromTheExe() {
+      var said = this.Open("http://127.0.0.1:1/", "{\"cmd\":\"ready\"}");
+      Assert.Contains("served https://launcher.mamluk/index.html: 200 OK", said);
+      Assert.Contains("Content-Type: text/html; charset=utf-8; Content-Security-Policy: default-src 'none'; script-src 'self'", said);
+      string page;
+      using (var stream = typeof(LauncherForm).Assembly.GetManifestResourceStream("web.index.html")) page = new StreamReader(stream).ReadToEnd();
+      var links = System.Text.RegularExpressions.Regex.Matches(page, "(?:href|src)=\"([^\"#]+)\"");
+      Assert.Equal(2, links.Count);
+      var types = new Dictionary<string, string> { [".js"] = "text/javascript", [".css"] = "text/css" };
+      this.Form.Invoke((Action) (() => {
+        dynamic core = ((dynamic) this.Form.Controls[0]).CoreWebView2;
+        foreach (System.Text.RegularExpressions.Match link in links) core.Navigate("https://launcher.mamluk/" + link.Groups[1].Value);
+        core.Navigate("https://launcher.mamluk/missing.js");
+      }));
+      said = this.Said(0);
+      foreach (System.Text.RegularExpressions.Match link in links)
+        Assert.Contains("served https://launcher.mamluk/" + link.Groups[1].Value + ": 200 OK", said);
+      foreach (System.Text.RegularExpressions.Match link in links)
+        Assert.Matches(link.Groups[1].Value + ": 200 OK, [1-9][0-9]* bytes; Content-Type: " + types[Path.GetExtension(link.Groups[1].Value)] + ";", said);
+      Assert.Contains("served https://launcher.mamluk/missing.js: 404 Not Found", said);
+      this.Close();
+    }
+
+    [Fact]
     public async Task EngineInstallFromAnUnreachableAddressFailsAndLeavesNoInstaller() {
-      var folder = Path.Combine(this.home, "downloads");
+      var folder = Path.Combine(home, "downloads");
       var setup = new EngineSetup("http://127.0.0.1:1/setup.exe", folder, () => true);
       Assert.False(await setup.Install(CancellationToken.None));
       Assert.Empty(Directory.GetFiles(folder));
