@@ -19,6 +19,7 @@ namespace Mamluk.Launcher.Tests {
     private readonly TextReader savedIn = Console.In;
     private readonly TextWriter savedOut = Console.Out;
     internal LauncherForm Form;
+    internal LauncherModel Model;
 
     public WindowTests() { Bootstrap.HookLibraries(); }
 
@@ -49,11 +50,13 @@ namespace Mamluk.Launcher.Tests {
       WindowThread.Invoke((Action) (() => {
         Directory.CreateDirectory(home);
         Assert.True(EngineSetup.EngineInstalled(home));
-        var model = new LauncherModel(new Updater(site, home), new AccountClient(site), new AccountStore(home));
-        this.Form = new LauncherForm(model, site, home);
-        model.Start();
-        this.Form.Show();
+        this.Model = new LauncherModel(new Updater(site, home), new AccountClient(site), new AccountStore(home));
+        this.Form = new LauncherForm(this.Model, site, home);
+        this.Model.Start();
       }));
+      // The page speaks once the model has settled, so that each state it is sent can be compared.
+      Task.WaitAll(this.Model.Installing, this.Model.CheckingAccount, this.Model.FetchingNews);
+      WindowThread.Invoke((Action) this.Form.Show);
       Assert.True(this.Form.PageLoaded.Task.Wait(30000), "the page never said ready");
       return this.Said(pageSays.Length);
     }
