@@ -100,7 +100,7 @@ namespace Mamluk.Launcher {
             if (values != null) posts.Add(new NewsPost { Title = Text(values, "title"), Summary = Text(values, "summary") });
           }
         }
-      } catch (ArgumentException) {} // JavaScriptSerializer reports bad JSON as ArgumentException
+      } catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) {} // JavaScriptSerializer reports bad JSON as ArgumentException, Mono's also as InvalidOperationException
       return posts;
     }
 
@@ -124,7 +124,7 @@ namespace Mamluk.Launcher {
     public static SignInResult Read(string text) {
       Dictionary<string, object> read;
       try { read = new JavaScriptSerializer().DeserializeObject(text) as Dictionary<string, object>; }
-      catch (ArgumentException) { read = null; }
+      catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) { read = null; }
       object ok;
       // Without a boolean "ok" (bad JSON, an HTML page, empty text), the answer counts as
       // Unreachable, not as a refusal.

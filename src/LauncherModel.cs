@@ -178,6 +178,8 @@ namespace Mamluk.Launcher {
         }
 
         void ShowProgress(InstallProgress progress, string verb, string version) {
+            // A report posted just before the install ended can arrive after it; it is too late then.
+            if (game != GamePhase.Installing) return;
             string heading = verb + " Mamluk " + version;
             switch (progress.Phase) {
                 case Phase.Downloading:

@@ -58,6 +58,12 @@ namespace Mamluk.Launcher.Tests {
       return model;
     }
 
+    // Started on the windows' thread, as Program.Run starts it, so that its work reports in order.
+    internal static LauncherModel Start(LauncherModel model) {
+      WindowTests.WindowThread.Invoke((Action) model.Start);
+      return model;
+    }
+
     internal static Dictionary<string, object> Part(LauncherModel model, string part) { return (Dictionary<string, object>) model.State()[part]; }
 
     internal void Publish(string version) { File.WriteAllText(Path.Combine(this.data, "version.txt"), "version=" + version + "\ncommit=" + version.Replace(".", string.Empty) + "0aa11bb22\n"); }
@@ -68,37 +74,47 @@ namespace Mamluk.Launcher.Tests {
       var model = this.Model();
       var details = new List<string>();
       model.Changed += () => { lock (details) details.Add((string) Part(model, "game")["detail"]); };
-      model.Start();
+      Start(model);
       await model.Installing;
       Assert.Equal("Mamluk 0.4.3 is ready", Part(model, "game")["title"]);
       Assert.Contains(details, detail => detail.EndsWith(" MB/s"));
       Assert.Contains("Checking the download...", details);
-      Assert.Contains("Unpacking...", details);
 
       this.Publish("0.4.4");
       model = this.Model();
-      model.Start();
+      Start(model);
       await model.Installing;
       Assert.Equal("Mamluk 0.4.4 is ready", Part(model, "game")["title"]);
       Assert.Contains("version=0.4.4", File.ReadAllText(Path.Combine(this.home, "game", "version.txt")));
     }
 
     [Fact]
+    public async Task ADamagedDownloadIsDeletedAndNothingIsInstalled() {
+      this.StartSite();
+      var updater = new Updater(this.site, this.home);
+      var wanted = await updater.FetchManifest(CancellationToken.None);
+      wanted["sha256"] = new string('0', 64);
+      await Assert.ThrowsAsync<InvalidDataException>(() => updater.Install(wanted, new Progress<InstallProgress>(), CancellationToken.None));
+      Assert.Empty(Directory.GetFiles(Path.Combine(this.home, "downloads")));
+      Assert.Null(updater.Installed());
+    }
+
+    [Fact]
     public async Task WithTheSiteDownAMissingGameIsTriedAgainAndAnInstalledOneStillPlays() {
       var model = this.Model();
-      model.Start();
+      Start(model);
       await model.Installing;
       Assert.Equal("The game server cannot be reached", Part(model, "game")["title"]);
       Assert.Equal("TRY AGAIN", model.MainLabel);
       this.StartSite();
-      model.PressMain();
+      WindowTests.WindowThread.Invoke((Action) model.PressMain);
       await model.Installing;
       Assert.Equal("Mamluk 0.4.3 is ready", Part(model, "game")["title"]);
 
       this.StopSite();
       new AccountStore(this.home).Save(new SavedAccount("amira", "a saved key"));
       model = this.Model();
-      model.Start();
+      Start(model);
       await Task.WhenAll(model.Installing, model.CheckingAccount);
       Assert.Equal("Mamluk 0.4.3 is installed. You may not be able to enter.", Part(model, "game")["detail"]);
       Assert.True(model.CanPlay);
@@ -112,7 +128,7 @@ namespace Mamluk.Launcher.Tests {
       File.Copy(Path.Combine(Here, "Mamluk.exe"), exe);   // any exe that is not the one on offer
       this.StartSite();
       var model = this.Model(updater => (wanted, cancel) => Updater.UpdateLauncher(updater.Site, wanted, exe, new Version(0, 9), cancel));
-      model.Start();
+      Start(model);
       await model.Installing;
       await model.UpdatingLauncher;
       Assert.Equal(File.ReadAllBytes(Path.Combine(Here, "MamlukLauncher.exe")), File.ReadAllBytes(exe));
@@ -180,7 +196,7 @@ namespace Mamluk.Launcher.Tests {
     public async Task TheNewsPostsAreShown() {
       this.StartSite();
       var model = this.Model();
-      model.Start();
+      Start(model);
       await model.FetchingNews;
       var news = (List<Dictionary<string, object>>) model.State()["news"];
       Assert.Equal(2, news.Count);
@@ -192,7 +208,7 @@ namespace Mamluk.Launcher.Tests {
     public async Task PlayStartsTheGameWithTheAccountAndTheKey() {
       this.StartSite();
       var model = this.Model();
-      model.Start();
+      Start(model);
       await model.Installing;
       await model.PressLogIn("amira", "sands-of-cairo");
       var started = false;

@@ -28,7 +28,7 @@ namespace Mamluk.Launcher.Tests {
     }
 
     // Mono's Windows Forms keeps to one window thread for the whole test run.
-    private static readonly Control WindowThread = StartWindowThread();
+    internal static readonly Control WindowThread = StartWindowThread();
 
     private static Control StartWindowThread() {
       var started = new TaskCompletionSource<Control>();
