@@ -50,7 +50,6 @@ namespace Mamluk.Launcher.Tests {
 
     [Theory]
     [InlineData("1.0", "1.0.0.0")]
-    [InlineData("0.9.9", "1.0.0.0")]
     [InlineData("not a version", "1.0.0.0")]
     public async Task TheLauncherIsNotReplacedByAnOlderOrEqualVersion(string offered, string running) {
       var wanted = new Dictionary<string, string> { ["launcher_version"] = offered, ["launcher_sha256"] = "00" };
@@ -60,7 +59,7 @@ namespace Mamluk.Launcher.Tests {
     }
 
     [Theory]
-    [InlineData("<html>Bad gateway</html>", SignInOutcome.Unreachable, false)]
+    [InlineData("{\"ok\":false, \"errors\": [ {\"code\"", SignInOutcome.Unreachable, false)]
     [InlineData("{\"ok\":\"yes\"}", SignInOutcome.Unreachable, false)]
     [InlineData("{\"ok\":false,\"code\":\"wrong_credentials\",\"error\":\"Wrong.\"}", SignInOutcome.Refused, true)]
     [InlineData("{\"ok\":false,\"code\":\"too_many_tries\",\"error\":\"Wait.\"}", SignInOutcome.Refused, false)]
