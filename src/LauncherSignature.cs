@@ -31,8 +31,8 @@ namespace Mamluk.Launcher {
         /// IsValidlySigned's job.</summary>
         public static string PublisherOf(string path) {
             try {
-                using (X509Certificate2 certificate = new X509Certificate2(
-                        X509Certificate.CreateFromSignedFile(path))) {
+                using (X509Certificate signer = X509Certificate.CreateFromSignedFile(path))
+                using (X509Certificate2 certificate = new X509Certificate2(signer)) {
                     return certificate.Subject;
                 }
             } catch (System.Security.Cryptography.CryptographicException) {
