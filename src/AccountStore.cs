@@ -45,10 +45,10 @@ namespace Mamluk.Launcher {
         var clear = Encoding.UTF8.GetBytes(account.Username + Separator + account.DeviceToken);
         // The new content is fully written to a side file before it replaces account.dat. Between
         // the delete and the move there is no account.dat, which Load reads as signed out.
-        var brand = this.path + ".new";
-        File.WriteAllBytes(brand, ProtectedData.Protect(clear, Entropy, DataProtectionScope.CurrentUser));
+        var sideFile = this.path + ".new";
+        File.WriteAllBytes(sideFile, ProtectedData.Protect(clear, Entropy, DataProtectionScope.CurrentUser));
         if (File.Exists(this.path)) File.Delete(this.path);
-        File.Move(brand, this.path);
+        File.Move(sideFile, this.path);
         return true;
       } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is CryptographicException) { return false; }
     }

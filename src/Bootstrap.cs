@@ -17,8 +17,8 @@ namespace Mamluk.Launcher {
       // Runs only for assemblies normal probing could not find. Only the simple name is used, so
       // version and culture are ignored. Returning null lets the load fail as usual.
       AppDomain.CurrentDomain.AssemblyResolve += (sender, args) => {
-        var file = new AssemblyName(args.Name).Name;
-        using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("lib." + file + ".dll")) {
+        var name = new AssemblyName(args.Name).Name;
+        using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("lib." + name + ".dll")) {
           if (stream == null) return null;
           var bytes = new byte[stream.Length];
           stream.Read(bytes, 0, bytes.Length);
@@ -34,10 +34,10 @@ namespace Mamluk.Launcher {
       // again on the next call. The folder must be set before the first WebView2 environment is
       // created.
       if (loaderSet) return;
-      var engine = RuntimeArchitecture();
-      var folder = Path.Combine(home, "engine", engine);
+      var architecture = RuntimeArchitecture();
+      var folder = Path.Combine(home, "engine", architecture);
       var file = Path.Combine(folder, "WebView2Loader.dll");
-      using (var source = Assembly.GetExecutingAssembly().GetManifestResourceStream("native." + engine + ".WebView2Loader.dll")) {
+      using (var source = Assembly.GetExecutingAssembly().GetManifestResourceStream("native." + architecture + ".WebView2Loader.dll")) {
         // Only the length is compared, so a different file of the same size is kept.
         if (!File.Exists(file) || new FileInfo(file).Length != source.Length) {
           Directory.CreateDirectory(folder);
