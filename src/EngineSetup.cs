@@ -79,10 +79,9 @@ namespace Mamluk.Launcher {
         form.Controls.Add(words);
         // Starting on Shown lets the window paint its message before the download begins.
         form.Shown += async (s, a) => {
-          var installed = await setup.Install(cancel.Token);
           // done is true only when the runtime is present afterwards. Closing the window any other
           // way returns false, so the caller does not go on.
-          done = installed;
+          done = await setup.Install(cancel.Token);
           if (done) { form.Close(); return; }
           words.Text = "A Windows component could not be installed.\r\nClick here to get Microsoft Edge WebView2 from Microsoft,\r\nthen open the launcher again.";
           words.Cursor = Cursors.Hand;

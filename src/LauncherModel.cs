@@ -58,8 +58,8 @@ namespace Mamluk.Launcher {
 
         /// <summary>Play appears only when both the game and the login have finished.</summary>
         public bool CanPlay =>
-            game == GamePhase.Ready || game == GamePhase.ReadyOffline
-            ? account == AccountPhase.SignedIn && accessAllowed : false;
+            (game == GamePhase.Ready || game == GamePhase.ReadyOffline)
+            && account == AccountPhase.SignedIn && accessAllowed;
 
         bool CanRetry => game == GamePhase.Failed;
 
@@ -146,8 +146,7 @@ namespace Mamluk.Launcher {
                 // installed can still be played as it is.
                 if (wanted == null) {
                     SetGame(installed != null ? GamePhase.ReadyOffline : GamePhase.Failed,
-                            installed != null ? "The game server cannot be reached"
-                                             : "The game server cannot be reached",
+                            "The game server cannot be reached",
                             installed != null
                                 ? "Mamluk " + VersionOf(installed) + " is installed. You may not be able to enter."
                                 : "Connect to the internet and try again.",
@@ -183,11 +182,10 @@ namespace Mamluk.Launcher {
             string heading = verb + " Mamluk " + version;
             switch (progress.Phase) {
                 case Phase.Downloading:
-                    double total = Math.Max(progress.Total, 1);
                     SetGame(GamePhase.Installing, heading,
                         string.Format("{0} of {1} MB, {2:0.0} MB/s", Megabytes(progress.Done), Megabytes(progress.Total),
                             progress.BytesPerSecond / (1024 * 1024)),
-                        progress.Total > 0 ? progress.Done / total : -1d);
+                        progress.Total > 0 ? (double)progress.Done / progress.Total : -1d);
                     break;
                 case Phase.Checking:
                     SetGame(GamePhase.Installing, heading, "Checking the download...", -1d);

@@ -160,9 +160,8 @@ namespace Mamluk.Launcher
                 await Download(site + "game/" + LauncherFile, fresh, 0, new Progress<InstallProgress>(), cancel);
                 // Both the hash and the signature check must pass before the running EXE is
                 // touched.
-                bool ok = await Task.Run(() => HashMatches(fresh, expected)
-                    && LauncherSignature.MayReplace(exe, fresh), cancel);
-                if (!ok) return false;
+                if (!await Task.Run(() => HashMatches(fresh, expected)
+                    && LauncherSignature.MayReplace(exe, fresh), cancel)) return false;
                 // File.Move fails when the target exists, so a game.old left by an earlier run is
                 // removed first.
                 File.Delete(old);
