@@ -29,7 +29,7 @@ namespace Mamluk.Launcher {
         // UseLoader comes first because this call needs the loader DLL. A null or empty version
         // means no runtime is installed.
         return !string.IsNullOrEmpty(CoreWebView2Environment.GetAvailableBrowserVersionString(null, null));
-      } catch (Exception e) when (e is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException || e is DllNotFoundException || e is IOException || e is UnauthorizedAccessException) { return false; }
+      } catch (Exception e) when (e is WebView2RuntimeNotFoundException || e is DllNotFoundException || e is IOException || e is UnauthorizedAccessException) { return false; }
     }
 
     public async Task<bool> Install(CancellationToken cancel) {

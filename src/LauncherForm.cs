@@ -74,8 +74,8 @@ namespace Mamluk.Launcher {
       // These start failures replace the page with a message instead of ending the program. Any
       // other exception is not caught here.
       try { await this.StartPage(zoom); }
-      catch (Exception error) when (error is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException ||
-          error is System.Runtime.InteropServices.COMException || error is InvalidOperationException || error is FileNotFoundException || error is DllNotFoundException) {
+      catch (Exception error) when (error is WebView2RuntimeNotFoundException ||
+          error is COMException || error is InvalidOperationException || error is FileNotFoundException || error is DllNotFoundException) {
         this.ShowCannotStart();
         this.PageLoaded.TrySetException(error);
       }
@@ -118,7 +118,7 @@ namespace Mamluk.Launcher {
     private void ServeFromExe(object sender, CoreWebView2WebResourceRequestedEventArgs e) {
       // Only the file name is used: any folders in the path are dropped, and the query is not part
       // of AbsolutePath. So "/css/a.css" and "/a.css" both map to "web.a.css".
-      var name = System.IO.Path.GetFileName(new System.Uri(e.Request.Uri).AbsolutePath);
+      var name = Path.GetFileName(new Uri(e.Request.Uri).AbsolutePath);
       var resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("web." + name);
       if (resource == null) { e.Response = this.environment.CreateWebResourceResponse(new MemoryStream(), 404, "Not Found", string.Empty); return; }
       var copy = new MemoryStream();
@@ -131,12 +131,12 @@ namespace Mamluk.Launcher {
 
     private static string Headers(string name) {
       // The extension match is case-sensitive, so ".HTML" is sent as application/octet-stream.
-      var type = System.IO.Path.GetExtension(name) == ".html" ? "text/html; charset=utf-8"
-        : System.IO.Path.GetExtension(name) == ".css" ? "text/css"
-        : System.IO.Path.GetExtension(name) == ".js" ? "text/javascript"
-        : System.IO.Path.GetExtension(name) == ".jpg" ? "image/jpeg"
-        : System.IO.Path.GetExtension(name) == ".png" ? "image/png"
-        : System.IO.Path.GetExtension(name) == ".woff2" ? "font/woff2" : "application/octet-stream";
+      var type = Path.GetExtension(name) == ".html" ? "text/html; charset=utf-8"
+        : Path.GetExtension(name) == ".css" ? "text/css"
+        : Path.GetExtension(name) == ".js" ? "text/javascript"
+        : Path.GetExtension(name) == ".jpg" ? "image/jpeg"
+        : Path.GetExtension(name) == ".png" ? "image/png"
+        : Path.GetExtension(name) == ".woff2" ? "font/woff2" : "application/octet-stream";
       // connect-src 'none' stops the pages from fetching anything. All data reaches them through
       // web messages. 'self' is the Host address.
       return "Content-Type: " + type + "\r\nContent-Security-Policy: default-src 'none'; script-src 'self'; style-src 'self'; img-src 'self'; font-src 'self'; connect-src 'none'; form-action 'none'; base-uri 'none'";

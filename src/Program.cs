@@ -16,7 +16,7 @@ namespace Mamluk.Launcher {
 
         [STAThread]
         static void Main(string[] args) {
-            using (var once = new System.Threading.Mutex(true, "Mamluk.Launcher", out bool first)) {
+            using (var once = new Mutex(true, "Mamluk.Launcher", out bool first)) {
                 if (!first) {
                     return;
                 }
