@@ -40,7 +40,7 @@ namespace Mamluk.Launcher {
         string title = "Checking for updates...";
         string detail = string.Empty;
 
-        SavedAccount signedIn;                 // for start.json when you play
+        SavedAccount signedIn;                 // handed to the game when you play
         string loginProblem = string.Empty;    // why the login form is back
         string accountNote = string.Empty;     // under "Signed in as", or ""
         string formUsername = string.Empty;    // what to put in the field if the form is rebuilt

@@ -162,7 +162,7 @@ namespace Mamluk.Launcher
                 // touched.
                 if (!await Task.Run(() => HashMatches(fresh, expected)
                     && LauncherSignature.MayReplace(exe, fresh), cancel)) return false;
-                // File.Move fails when the target exists, so a game.old left by an earlier run is
+                // File.Move fails when the target exists, so an <exe>.old left by an earlier run is
                 // removed first.
                 File.Delete(old);
                 File.Move(exe, old);
