@@ -3,6 +3,7 @@ namespace Mamluk.Launcher.Tests {
   using System.Collections.Generic;
   using System.Diagnostics;
   using System.IO;
+  using System.Linq;
   using System.Net.Sockets;
   using System.Threading;
   using System.Threading.Tasks;
@@ -69,16 +70,12 @@ namespace Mamluk.Launcher.Tests {
     internal void Publish(string version) { File.WriteAllText(Path.Combine(this.data, "version.txt"), "version=" + version + "\ncommit=" + version.Replace(".", string.Empty) + "0aa11bb22\n"); }
 
     [Fact]
-    public async Task AFreshHomeInstallsTheGameWithProgressThenUpdatesIt() {
+    public async Task AFreshHomeInstallsTheGameThenUpdatesIt() {
       this.StartSite();
       var model = this.Model();
-      var details = new List<string>();
-      model.Changed += () => { lock (details) details.Add((string) Part(model, "game")["detail"]); };
       Start(model);
       await model.Installing;
       Assert.Equal("Mamluk 0.4.3 is ready", Part(model, "game")["title"]);
-      Assert.Contains(details, detail => detail.EndsWith(" MB/s"));
-      Assert.Contains("Checking the download...", details);
 
       this.Publish("0.4.4");
       model = this.Model();
@@ -86,6 +83,27 @@ namespace Mamluk.Launcher.Tests {
       await model.Installing;
       Assert.Equal("Mamluk 0.4.4 is ready", Part(model, "game")["title"]);
       Assert.Contains("version=0.4.4", File.ReadAllText(Path.Combine(this.home, "game", "version.txt")));
+    }
+
+    // Taken as reported: the window's Progress posts them, and drops any that come after a small
+    // install has already ended.
+    private class Recorder : IProgress<InstallProgress> {
+      internal readonly List<InstallProgress> Reports = new List<InstallProgress>();
+      public void Report(InstallProgress value) { lock (this.Reports) this.Reports.Add(value); }
+    }
+
+    [Fact]
+    public async Task AnInstallReportsTheDownloadTheCheckAndTheUnpackUpToTheirTotals() {
+      this.StartSite();
+      var updater = new Updater(this.site, this.home);
+      var wanted = await updater.FetchManifest(CancellationToken.None);
+      var progress = new Recorder();
+      await updater.Install(wanted, progress, CancellationToken.None);
+      Assert.Equal(new[] { Phase.Downloading, Phase.Checking, Phase.Unpacking }, progress.Reports.Select(report => report.Phase).Distinct().ToArray());
+      var downloaded = progress.Reports.Last(report => report.Phase == Phase.Downloading);
+      Assert.Equal(long.Parse(wanted["size"]), downloaded.Done);
+      Assert.Equal(downloaded.Total, downloaded.Done);
+      Assert.Equal(progress.Reports.Last().Total, progress.Reports.Last().Done);
     }
 
     [Fact]
