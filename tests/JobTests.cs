@@ -234,7 +234,7 @@ namespace Mamluk.Launcher.Tests {
       model.PressMain();
       Assert.True(started);
       var said = Path.Combine(this.home, "game", "started.txt");
-      for (var tries = 0; tries < 100 && !File.Exists(said); tries++) Thread.Sleep(100);
+      for (var tries = 0; tries < 100 && (!File.Exists(said) || new FileInfo(said).Length == 0); tries++) Thread.Sleep(100);
       var lines = File.ReadAllLines(said);
       Assert.Equal("MAMLUK_ACCOUNT=amira", lines[0]);
       Assert.Equal("MAMLUK_DEVICE_TOKEN=" + new AccountStore(this.home).Load().DeviceToken, lines[1]);
