@@ -85,8 +85,8 @@ namespace Mamluk.Launcher.Tests {
       Assert.Contains("version=0.4.4", File.ReadAllText(Path.Combine(this.home, "game", "version.txt")));
     }
 
-    // Taken as reported: the window's Progress posts them, and drops any that come after a small
-    // install has already ended.
+    // Keeps each report as it is made. The window's Progress<T> posts them instead, and the model
+    // drops any that arrive after a small install has already ended.
     private class Recorder : IProgress<InstallProgress> {
       internal readonly List<InstallProgress> Reports = new List<InstallProgress>();
       public void Report(InstallProgress value) { lock (this.Reports) this.Reports.Add(value); }
